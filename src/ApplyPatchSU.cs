@@ -31,6 +31,7 @@ namespace RandomizeSetting
             ASU.SetTvsuScheduler();
             ASU.SetScheduler();            
             ASU.UpdateDefaultReg();
+            ASU.UpdateStartReg();
             ASU.CleanUp();
         }
 
