@@ -194,6 +194,7 @@ namespace RandomizeSetting
                 keyScheduler.SetValue("DayOfMonth", day);
                 keyScheduler.SetValue("Hour", hour);
                 keyScheduler.SetValue("Minute", minute);
+                keyScheduler.Flush();
 
                 string reloadschedPath = @"Common Files\Evritra\Scheduler\reloadsched.exe";
                 reloadschedPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), reloadschedPath);
