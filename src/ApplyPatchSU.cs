@@ -62,37 +62,38 @@ namespace RandomizeSetting
 
                     if (File.Exists(Path.Combine(installDir, @"default\default.reg")))
                     {
-                        StreamReader sr = new StreamReader(Path.Combine(installDir, @"default\default.reg"));
-                        StreamWriter sw2 = new StreamWriter(Path.Combine(installDir, @"default\default_back.reg"));
-
-                        string data = string.Empty;
-                        string newLine = string.Empty;
-                        while (sr.Peek() >= 0)
+                        using (StreamReader sr = new StreamReader(Path.Combine(installDir, @"default\default.reg")))
+                        using (StreamWriter sw2 = new StreamWriter(Path.Combine(installDir, @"default\default_back.reg")))
                         {
-                            newLine = sr.ReadLine();
-                            // Any line whose trimmed text starts with the quoted name is replaced
-                            // as a whole. Every other line is kept as it was, and all lines are
-                            // rejoined with CRLF.
-                            if (newLine.Trim().StartsWith("\"RunOn\""))
+                            string data = string.Empty;
+                            string newLine = string.Empty;
+                            while (sr.Peek() >= 0)
                             {
-                                data = data + "\"RunOn\"=\""+day.ToString()+"\"\r\n";
+                                newLine = sr.ReadLine();
+                                // Any line whose trimmed text starts with the quoted name is replaced
+                                // as a whole. Every other line is kept as it was, and all lines are
+                                // rejoined with CRLF.
+                                if (newLine.Trim().StartsWith("\"RunOn\""))
+                                {
+                                    data = data + "\"RunOn\"=\""+day.ToString()+"\"\r\n";
+                                }
+                                else if (newLine.Trim().StartsWith("\"RunAt\""))
+                                {
+                                    data = data + "\"RunAt\"=\"" + newRunAtTime + "\"\r\n";
+                                }
+                                else
+                                {
+                                    data = data + newLine + "\r\n";
+                                }
                             }
-                            else if (newLine.Trim().StartsWith("\"RunAt\""))
-                            {
-                                data = data + "\"RunAt\"=\"" + newRunAtTime + "\"\r\n";
-                            }
-                            else
-                            {
-                                data = data + newLine + "\r\n";
-                            }
-                        }
 
-                        // Both streams are closed before the delete and copy below, so neither
-                        // file is still held open.
-                        sw2.Write(data);
-                        sw2.Flush();
-                        sw2.Close();
-                        sr.Close();
+                            // Both streams are closed before the delete and copy below, so neither
+                            // file is still held open.
+                            sw2.Write(data);
+                            sw2.Flush();
+                            sw2.Close();
+                            sr.Close();
+                        }
 
                         // The new content goes to default_back.reg first and is then copied over
                         // default.reg, so default.reg is only replaced after the full text has
