@@ -53,6 +53,7 @@ namespace RandomizeSetting
                 if (key != null)
                 {
                     installDir = (string)key.GetValue("InstallationDir");
+                    key.Close();
                     if (installDir == null || installDir.Length == 0)
                     {
                         // An empty or absent InstallationDir value falls back to this path. If the
@@ -183,6 +184,11 @@ namespace RandomizeSetting
             {
                 sw.WriteLine("An error is occurred when setting scheduler, error message:  " + e.Message);
             }
+            finally
+            {
+                if (keyScheduler != null)
+                    keyScheduler.Close();
+            }
         }
 
         private void SetScheduler()
@@ -210,6 +216,11 @@ namespace RandomizeSetting
             catch (Exception e)
             {
                 sw.WriteLine("An error is occurred when setting scheduler, error message:  " + e.Message);
+            }
+            finally
+            {
+                if (keyScheduler != null)
+                    keyScheduler.Close();
             }
             
         }
