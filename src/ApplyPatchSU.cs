@@ -15,7 +15,7 @@ namespace RandomizeSetting
         private readonly string schedulerTask = @"SOFTWARE\Evritra\Scheduler\Tasks\System Update";
         private readonly string systemUpdate = @"SOFTWARE\Evritra\System Update";
         private readonly string scheduler = @"SOFTWARE\Evritra\System Update\Preferences\UserSettings\Scheduler";
-        private static readonly Random raand = new Random();
+        private static readonly Random random = new Random();
         private int day = 1;
         private int hour = 11;
         private int minute = 0;
@@ -135,21 +135,21 @@ namespace RandomizeSetting
                 // every month. Before the 25th it falls later this month (today 10 gives 11 to 27,
                 // today 24 gives 25 to 27); from the 25th on it wraps to 2 to 23 or 2 to 27.
                 if (day >= 1 && day < 25)
-                    value = raand.Next(day + 1, 28);
+                    value = random.Next(day + 1, 28);
                 else if (day >= 25 && day <= 28)
-                    value = raand.Next(2, 24);
+                    value = random.Next(2, 24);
                 else if (day > 28 && day <= 31)
-                    value = raand.Next(2, 28);
+                    value = random.Next(2, 28);
             }
             else if (type == "hour")
             {
                 // The hour is 1 to 22 and the minute below is 1 to 58, because the upper bound is
                 // exclusive.
-                value = raand.Next(1, 23);
+                value = random.Next(1, 23);
             }
             else if (type == "minute")
             {
-                value = raand.Next(1, 59);
+                value = random.Next(1, 59);
             }
 
             return value;
