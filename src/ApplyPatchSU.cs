@@ -129,8 +129,7 @@ namespace RandomizeSetting
 
             if (type == "day")
             {
-                DateTime dt = DateTime.Today;
-                int day = dt.Day;
+                int day = DateTime.Today.Day;
                 // Random.Next excludes its upper bound, so the day is always 2 to 27 and exists in
                 // every month. Before the 25th it falls later this month (today 10 gives 11 to 27,
                 // today 24 gives 25 to 27); from the 25th on it wraps to 2 to 23 or 2 to 27.
