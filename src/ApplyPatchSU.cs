@@ -67,24 +67,24 @@ namespace RandomizeSetting
                         using (StreamWriter sw2 = new StreamWriter(Path.Combine(installDir, @"default\default_back.reg")))
                         {
                             string data = string.Empty;
-                            string newLine = string.Empty;
+                            string line = string.Empty;
                             while (sr.Peek() >= 0)
                             {
-                                newLine = sr.ReadLine();
+                                line = sr.ReadLine();
                                 // Any line whose trimmed text starts with the quoted name is replaced
                                 // as a whole. Every other line is kept as it was, and all lines are
                                 // rejoined with CRLF.
-                                if (newLine.Trim().StartsWith("\"RunOn\""))
+                                if (line.Trim().StartsWith("\"RunOn\""))
                                 {
                                     data = data + "\"RunOn\"=\""+day.ToString()+"\"\r\n";
                                 }
-                                else if (newLine.Trim().StartsWith("\"RunAt\""))
+                                else if (line.Trim().StartsWith("\"RunAt\""))
                                 {
                                     data = data + "\"RunAt\"=\"" + newRunAtTime + "\"\r\n";
                                 }
                                 else
                                 {
-                                    data = data + newLine + "\r\n";
+                                    data = data + line + "\r\n";
                                 }
                             }
 
